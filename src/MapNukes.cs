@@ -45,7 +45,7 @@ internal static class MapNukes
 
     public static void Clear() => Pending.Clear();
 
-    static float RadiusFor(string name)
+    internal static float RadiusFor(string name)
     {
         if (name.Contains("Huge")) return 70f;
         if (name.Contains("Large")) return 35f;

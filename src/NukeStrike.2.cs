@@ -28,7 +28,7 @@ namespace NukeStrike
         public static float TimeToImpact =>
             LeadIn + FallTime;
 
-        public Strike(StrikeInfo info, Vector3? aimOrigin, bool? affectWorld = null)
+        public Strike(StrikeInfo info, Vector3? aimOrigin = null, bool? affectWorld = null)
         {
             _info = info;
             _local = affectWorld ?? aimOrigin.HasValue;

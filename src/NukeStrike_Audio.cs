@@ -40,7 +40,7 @@ namespace NukeStrike
 
         public static AudioSource Source(GameObject host, AudioClip clip, float volume,
                                          float minDist, float maxDist, bool loop,
-                                         float doppler)
+                                         float doppler = 1f)
         {
             var s = host.AddComponent<AudioSource>();
             s.clip          = clip;

@@ -7,6 +7,9 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(NukeStrike.NukeStrikeMod), "NukeStrike", "1.3.5", "zenratro")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace NukeStrike
 {
     public class NukeStrikeMod : MelonMod
