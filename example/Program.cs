@@ -29,6 +29,7 @@ static class Program
     }
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    static bool Left(string s) => s == "left" || (s == "right" ? false : throw new FormatException());
     static Vector3 V(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
 
     static void Run(string[] a)
@@ -40,14 +41,14 @@ static class Program
             case "unload": Game.UnloadLevel(); break;
             case "at": if (NeedLevel()) Game.At(V(a, 1), a.Length > 4 ? F(a[4]) : 0f, a.Length > 5 ? F(a[5]) : 0f); break;
             case "point": if (NeedLevel()) Game.Point(F(a[1]), F(a[2])); break;
-            case "hand": if (NeedLevel()) Game.PutHand(a[1] == "left", V(a, 2)); break;
+            case "hand": if (NeedLevel()) Game.PutHand(Left(a[1]), V(a, 2)); break;
             case "menu":
                 if (!Game.Menu(string.Join(" ", a.Skip(1)))) Console.WriteLine("no such menu element");
                 break;
-            case "button": if (NeedLevel()) Game.Controller(a[1] == "left").SetButton(a[2], a[3] == "on"); break;
-            case "stick": if (NeedLevel()) Game.Controller(a[1] == "left").SetThumbStickAxis(new Vector2(F(a[2]), F(a[3]))); break;
+            case "button": if (NeedLevel()) Game.Controller(Left(a[1])).SetButton(a[2], a[3] == "on"); break;
+            case "stick": if (NeedLevel()) Game.Controller(Left(a[1])).SetThumbStickAxis(new Vector2(F(a[2]), F(a[3]))); break;
             case "trigger": if (NeedLevel()) Game.Controller(false).SetTrigger(F(a[1])); break;
-            case "grip": if (NeedLevel()) Game.Controller(a[1] == "left").SetGripForce(F(a[2])); break;
+            case "grip": if (NeedLevel()) Game.Controller(Left(a[1])).SetGripForce(F(a[2])); break;
             case "spawn":
                 if (!NeedLevel()) break;
                 if (_fusion && InLobby()) LobbySpawn(a[1], V(a, 2)); else Game.Spawn(a[1], V(a, 2));

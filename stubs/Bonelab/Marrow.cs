@@ -107,7 +107,7 @@ namespace Il2CppSLZ.Marrow.AI
 {
     public class AIBrain : MonoBehaviour
     {
-        public float health = 100f;
+        public float health = 1000f;
         public bool isDead;
         public Il2CppRootMotion.Dynamics.PuppetMaster puppetMaster;
 
