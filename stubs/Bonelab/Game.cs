@@ -81,7 +81,7 @@ namespace Bonelab
             LevelLoaded = false;
         }
 
-        private static Transform Child(Transform parent, string name, Vector3 localPos)
+        internal static Transform Child(Transform parent, string name, Vector3 localPos)
         {
             var t = new GameObject(name).transform;
             t.SetParent(parent, false);

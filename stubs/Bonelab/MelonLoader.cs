@@ -116,14 +116,12 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
         internal abstract object Boxed { get; }
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
         internal override object Boxed => Value;
     }
 
@@ -134,7 +132,7 @@ namespace MelonLoader
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null)
         {
-            var e = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, DefaultValue = default_value, Value = default_value };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             if (MelonPreferences.Saved.TryGetValue((Identifier, identifier), out string text))
             {
                 try { e.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }

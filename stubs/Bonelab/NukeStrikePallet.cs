@@ -26,14 +26,6 @@ namespace Bonelab
             foreach (string b in Blanks) crates[Prefix + b] = () => new GameObject(b);
         }
 
-        private static Transform Part(Transform parent, string name, Vector3 localPos)
-        {
-            var t = new GameObject(name).transform;
-            t.SetParent(parent, false);
-            t.localPosition = localPos;
-            return t;
-        }
-
         // 52 m wide, nose along +z; parked without gravity (nothing here would hold it up on the ground)
         private static GameObject Plane(string name, bool spirit)
         {
@@ -45,17 +37,17 @@ namespace Bonelab
             box.center = new Vector3(0f, 3f, 0f);
             box.size = new Vector3(52f, 5f, 36f);
             var t = go.transform;
-            Part(t, "Cockpit", new Vector3(0f, 4f, 14f));
-            Part(Part(t, "BoardingLadder", new Vector3(-2f, 1.5f, 12f)), "BoardHandle", Vector3.zero);
-            Part(t, "BombBay", new Vector3(0f, 1.5f, 0f));
-            Part(t, "BombRelease", new Vector3(0f, -0.5f, 0f));
-            var model = Part(t, "Model", Vector3.zero);
-            for (int i = 1; i <= 4; i++) Part(model, "PropHub" + i, new Vector3(-18f + 12f * (i - 1), 3f, 8f));
+            Game.Child(t, "Cockpit", new Vector3(0f, 4f, 14f));
+            Game.Child(Game.Child(t, "BoardingLadder", new Vector3(-2f, 1.5f, 12f)), "BoardHandle", Vector3.zero);
+            Game.Child(t, "BombBay", new Vector3(0f, 1.5f, 0f));
+            Game.Child(t, "BombRelease", new Vector3(0f, -0.5f, 0f));
+            var model = Game.Child(t, "Model", Vector3.zero);
+            for (int i = 1; i <= 4; i++) Game.Child(model, "PropHub" + i, new Vector3(-18f + 12f * (i - 1), 3f, 8f));
             if (spirit)
             {
-                Part(t, "BayDoorL", new Vector3(-1f, 0.8f, 0f));
-                Part(t, "BayDoorR", new Vector3(1f, 0.8f, 0f));
-                Part(Part(t, "NukeButton", new Vector3(0.6f, 3.4f, 14.3f)), "Cap", Vector3.zero);
+                Game.Child(t, "BayDoorL", new Vector3(-1f, 0.8f, 0f));
+                Game.Child(t, "BayDoorR", new Vector3(1f, 0.8f, 0f));
+                Game.Child(Game.Child(t, "NukeButton", new Vector3(0.6f, 3.4f, 14.3f)), "Cap", Vector3.zero);
             }
             return go;
         }

@@ -174,7 +174,6 @@ namespace LabFusion.Network
     {
         private readonly byte[] _bytes;
         public byte? Sender { get; }
-        public int Length => _bytes.Length;
         internal ReceivedMessage(byte? sender, byte[] bytes) { Sender = sender; _bytes = bytes; }
         public T ReadData<T>() where T : INetSerializable, new() => ByteSerializer.Read<T>(_bytes);
     }

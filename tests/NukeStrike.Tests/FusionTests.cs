@@ -103,6 +103,17 @@ namespace NukeStrike.Tests
         }
 
         [Fact]
+        public void SkyGuardNukeThisPlayerSpawnsThroughTheLobbyHurtsOthers()
+        {
+            Game.Menu("Hurt other players on");
+            var bob = Lobby.AddPlayer(2, "Bob", new Vector3(0f, 1.6f, 60f)).RigRefs.Health;
+            Lobby.Spawn("SkyGuard_NukeLarge", new Vector3(0f, 0f, 50f));    // kill inside 56 m
+            Game.Wait(1f);
+            Assert.True(Logged("[pvp] SkyGuard nuke at (0.00, 0.00, 50.00) (R 35 m)"));
+            Assert.Equal(0f, bob.curr_Health);
+        }
+
+        [Fact]
         public void ReceivedClearClearsQuietly()
         {
             Game.Menu("Call nuke (where you look)");

@@ -31,12 +31,10 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public int width { get; }
-        public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
         private Color[] _pixels;
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public void SetPixels(Color[] colors) { _pixels = colors; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -66,7 +64,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => true;
         public void SetColor(string name, Color value) { _colors[name] = value; }
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.black;
         public void SetFloat(string name, float value) { _floats[name] = value; }
         public void SetTexture(string name, Texture value) { _textures[name] = value; }
         public void SetTextureScale(string name, Vector2 value) { }
