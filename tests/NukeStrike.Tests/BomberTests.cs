@@ -10,7 +10,7 @@ namespace NukeStrike.Tests
     {
         public BomberTests() : base(pallet: true) { }
 
-        static GameObject Board(string menu, string plane)
+        internal static GameObject Board(string menu, string plane)
         {
             Game.Menu(menu);
             Game.Frame();
@@ -130,6 +130,18 @@ namespace NukeStrike.Tests
             Assert.True(rb.useGravity && !rb.isKinematic);
             Game.Menu("Get out of bomber");
             Assert.Equal("You're not in a bomber", Notes.Last());
+        }
+    }
+
+    public class NoPalletTests : Host
+    {
+        [Fact]
+        public void SpawnBomberNeedsThePallet()
+        {
+            Game.Menu("Spawn Bomber");
+            Game.Frame();
+            Assert.Equal("Needs the NukeStrike pallet 1.3.5 or newer from mod.io", Notes.Last());
+            Assert.Null(GameObject.Find("NukeBomber"));
         }
     }
 }

@@ -114,6 +114,28 @@ namespace NukeStrike.Tests
         }
 
         [Fact]
+        public void UnsyncedBomberSendsItsPoseAndTheNearestOtherPlaneFollowsIt()
+        {
+            Lobby.Leave();                                                 // planes spawned before the lobby: Fusion doesn't sync them
+            NukeStrikePallet.Install();
+            Game.At(new Vector3(80f, 1.6f, 0f));
+            Game.Menu("Spawn Bomber");
+            Game.At(new Vector3(0f, 1.6f, 0f));
+            Lobby.Join(true);
+            var flown = BomberTests.Board("Spawn Bomber", "NukeBomber");
+            var other = Object.FindObjectsOfType<GameObject>().Single(g => g.name == "NukeBomber" && g != flown).GetComponent<Rigidbody>();
+            Game.Wait(0.5f);
+            Assert.InRange(Lobby.Sent.Count(m => m.handler == typeof(BomberPoseMessage)), 8, 12);   // every 0.05 s
+
+            Lobby.Echo();
+            Game.Wait(0.5f);
+            Assert.True(other.isKinematic);
+            Assert.InRange(Vector3.Distance(other.position, flown.transform.position), 0f, 1f);
+            Game.Wait(2f);
+            Assert.False(other.isKinematic);                              // no poses for 2 s: back to physics
+        }
+
+        [Fact]
         public void ReceivedClearClearsQuietly()
         {
             Game.Menu("Call nuke (where you look)");
