@@ -172,6 +172,7 @@ namespace NukeStrike
             OtherBombs.Clear();
             Ignored.Clear();
             _flying = null;
+            _applied = (FlightSmoothing)(-1);
             _holdB = 0f;
         }
 

@@ -117,6 +117,16 @@ namespace NukeStrike.Tests
         }
 
         [Fact]
+        public void FlightSmoothingIsAppliedToThePlaneOfTheNextLevelToo()
+        {
+            Game.Menu("Flight smoothing Kinematic");
+            Board("Spawn Bomber", "NukeBomber");
+            Game.LoadLevel();                                              // left while flying
+            var plane = Board("Spawn Bomber", "NukeBomber");
+            Assert.True(plane.GetComponent<Rigidbody>().isKinematic);
+        }
+
+        [Fact]
         public void HoldingBGetsYouOutBesideThePlane()
         {
             var plane = Board("Spawn Bomber", "NukeBomber");
