@@ -13,10 +13,10 @@ namespace NukeStrike
         private const string EventBarcode = Prefix + "NukeStrikeEvent";
         private const string BoomPrefix = Prefix + "NukeStrikeBoom";       // + Small/Medium/Large/Huge
 
-        // every crate of ours that a strike, a bomber drop or a blast leaves in the level
+        // every crate of ours that a strike, a bomber drop or a blast leaves in the level (barcodes or their starts)
         private static readonly string[] Leftovers =
         {
-            EventBarcode, BoomPrefix, Prefix + "NukeStrikeFallingBomb", Prefix + "NukeStrikeBomb", Prefix + "NukeStrikeBlast"
+            EventBarcode, BoomPrefix, Bomber.BombBarcode, Bomber.DropBombPrefix, Bomber.BlastLarge, Bomber.BlastHuge
         };
 
         public static bool Has(string barcode)
@@ -40,11 +40,12 @@ namespace NukeStrike
         public static bool Spawn(StrikeInfo info)
         {
             Quaternion rot = Quaternion.LookRotation(info.Dir, Vector3.up);
-            if (Net.SpawnCrates(EventBarcode, BoomFor(info.Radius), info.Target, rot)) return true;
+            string boom = BoomFor(info.Radius);
+            if (Net.SpawnCrates(EventBarcode, boom, info.Target, rot)) return true;
             try
             {
                 HelperMethods.SpawnCrate(EventBarcode, info.Target, rot, Vector3.one, true, null, null);
-                HelperMethods.SpawnCrate(BoomFor(info.Radius), info.Target, Quaternion.identity, Vector3.one, true, null, null);
+                HelperMethods.SpawnCrate(boom, info.Target, Quaternion.identity, Vector3.one, true, null, null);
                 return true;
             }
             catch (System.Exception e)
@@ -61,14 +62,9 @@ namespace NukeStrike
             foreach (var p in Object.FindObjectsOfType<Poolee>())
             {
                 string barcode = p.SpawnableCrate?.Barcode?.ID;
-                if (barcode == null) continue;
-                foreach (string b in Leftovers)
-                {
-                    if (!barcode.StartsWith(b)) continue;
-                    Object.Destroy(p.gameObject);
-                    n++;
-                    break;
-                }
+                if (barcode == null || !System.Array.Exists(Leftovers, b => barcode.StartsWith(b))) continue;
+                Object.Destroy(p.gameObject);
+                n++;
             }
             return n;
         }

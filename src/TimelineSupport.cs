@@ -35,8 +35,7 @@ internal static class TimelineSupport
     {
         try
         {
-            if (value && __instance != null && !Known.ContainsKey(__instance) && __instance.name.StartsWith(Prefix))
-                Known[__instance] = __instance.activeInHierarchy;
+            if (value && __instance != null) Remember(__instance);
         }
         catch { }
     }
@@ -45,9 +44,13 @@ internal static class TimelineSupport
     public static void Seen(GameObject go)
     {
         if (go == null) return;
-        foreach (var t in go.GetComponentsInChildren<Transform>(true))
-            if (t.name.StartsWith(Prefix) && !Known.ContainsKey(t.gameObject))
-                Known[t.gameObject] = t.gameObject.activeInHierarchy;
+        foreach (var t in go.GetComponentsInChildren<Transform>(true)) Remember(t.gameObject);
+    }
+
+    // A marker not known yet, with whether it is active now.
+    static void Remember(GameObject go)
+    {
+        if (go.name.StartsWith(Prefix) && !Known.ContainsKey(go)) Known[go] = go.activeInHierarchy;
     }
 
     /// <summary>After the Timeline has run: queue each marker that went from inactive to active.</summary>

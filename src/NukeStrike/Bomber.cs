@@ -22,10 +22,10 @@ namespace NukeStrike
     {
         public const string Barcode = "zenratro.NukeStrike.Spawnable.NukeBomber";
         public const string SpiritBarcode = "zenratro.NukeStrike.Spawnable.SpiritBomber";
-        private const string BombBarcode = "zenratro.NukeStrike.Spawnable.NukeStrikeFallingBomb";
-        private const string DropBombPrefix = "zenratro.NukeStrike.Spawnable.NukeStrikeBomb"; // + 25/35/45
-        private const string BlastLarge = "zenratro.NukeStrike.Spawnable.NukeStrikeBlastLarge";
-        private const string BlastHuge = "zenratro.NukeStrike.Spawnable.NukeStrikeBlastHuge";
+        internal const string BombBarcode = "zenratro.NukeStrike.Spawnable.NukeStrikeFallingBomb";
+        internal const string DropBombPrefix = "zenratro.NukeStrike.Spawnable.NukeStrikeBomb"; // + 25/35/45
+        internal const string BlastLarge = "zenratro.NukeStrike.Spawnable.NukeStrikeBlastLarge";
+        internal const string BlastHuge = "zenratro.NukeStrike.Spawnable.NukeStrikeBlastHuge";
 
         private const float DoorSpeed = 1.6f;      // how fast the bay doors open or close (fraction per second)
         private const float DoorHold = 1.3f;       // the bay stays open this long after a drop

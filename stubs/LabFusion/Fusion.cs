@@ -90,7 +90,7 @@ namespace LabFusion
                 Rotation = Quaternion.identity,
             });
 
-        // Makes a level object a networked entity owned by that player.
+        // Makes an object a networked entity owned by that player (a level prop, or a finished spawn).
         public static void Network(GameObject go, byte owner)
         {
             var entity = go.GetComponent<MarrowEntity>() ?? go.AddComponent<MarrowEntity>();
@@ -214,12 +214,7 @@ namespace LabFusion.Network
     {
         // the spawn is done: the entity is networked, owned by whoever spawned it
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void OnSpawnFinished(SpawnResponseData data, Poolee poolee)
-        {
-            var go = poolee.gameObject;
-            var entity = go.GetComponent<MarrowEntity>() ?? go.AddComponent<MarrowEntity>();
-            IMarrowEntityExtender.Cache.Add(entity, new NetworkEntity { OwnerID = data.OwnerID });
-        }
+        public static void OnSpawnFinished(SpawnResponseData data, Poolee poolee) => Lobby.Network(poolee.gameObject, data.OwnerID);
     }
 }
 
