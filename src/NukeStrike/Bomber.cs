@@ -161,17 +161,21 @@ namespace NukeStrike
             }
         }
 
-        // Forget every plane, bomb and blast.
+        // Forget every bomb and blast, and the planes that are gone; a plane still in the level (a clear from the
+        // menu or the lobby leaves it there) stays known, and whoever flies it keeps flying.
         public static void Clear()
         {
             PendingPlanes.Clear();
-            Planes.Clear();
+            Planes.RemoveAll(p => p.Go == null);
             Bombs.Clear();
             PendingDrops.Clear();
             Blasts.Clear();
             OtherBombs.Clear();
-            Ignored.Clear();
-            _flying = null;
+            if (_flying == null || _flying.Go == null)
+            {
+                Ignored.Clear();
+                _flying = null;
+            }
             _applied = (FlightSmoothing)(-1);
             _holdB = 0f;
         }
@@ -1109,7 +1113,7 @@ namespace NukeStrike
             go.transform.position = at;
 
             float speed = CrateSpeed(go);
-            if (speed <= 0f) rb.velocity = p.Rb.velocity;     // crates without a speed of their own fall with the plane's velocity
+            if (speed <= 0f) rb.velocity = p.Rb.isKinematic ? p.KinVel : p.Rb.velocity;     // crates without a speed of their own fall with the plane's velocity
             rb.angularVelocity = Vector3.zero;
             var cap = go.GetComponent<CapsuleCollider>();
             Bombs.Add(new Bomb

@@ -127,6 +127,32 @@ namespace NukeStrike.Tests
         }
 
         [Fact]
+        public void AKinematicPlaneDropsThePlainBombWithItsOwnSpeed()
+        {
+            foreach (int s in new[] { 25, 35, 45 })
+                Il2CppSLZ.Marrow.Warehouse.AssetWarehouse.Instance.Crates.Remove(Bomber.DropBombPrefix + s);
+            Game.Menu("Flight smoothing Kinematic");
+            Board("Spawn Bomber", "NukeBomber");
+            TakeOff();
+            Trigger();
+            var bomb = GameObject.Find("NukeStrikeFallingBomb");
+            Assert.InRange(Vector3.ProjectOnPlane(bomb.GetComponent<Rigidbody>().velocity, Vector3.up).magnitude, 20f, 60f);
+        }
+
+        [Fact]
+        public void ClearingTheNukesLeavesThePlaneFlyable()
+        {
+            var plane = Board("Spawn Bomber", "NukeBomber");
+            Game.Menu("Clear smoke / cancel");                            // from the menu or from the lobby
+            Game.Controller(false).SetButton("b", true);
+            Game.Wait(1.1f);
+            Game.Controller(false).SetButton("b", false);
+            Assert.Null(Player.RigManager.transform.parent);
+            Board("Spawn Bomber", "NukeBomber");                           // the first plane, nearer, is boarded again
+            Assert.True(Player.RigManager.transform.IsChildOf(plane.transform));
+        }
+
+        [Fact]
         public void HoldingBGetsYouOutBesideThePlane()
         {
             var plane = Board("Spawn Bomber", "NukeBomber");
