@@ -183,7 +183,6 @@ namespace NukeStrike
         private void KickUpDust(float dt, float shockRadius)
         {
             if (shockRadius >= _shockMax || shockRadius < _r * 0.8f) return;
-            float M = _r;
             _kickAcc += dt * Mathf.Clamp(shockRadius * 4f, 80f, 320f);
             int n = (int)_kickAcc;
             if (n <= 0) return;
@@ -195,8 +194,8 @@ namespace NukeStrike
                 float a = (float)(_rng.NextDouble() * Mathf.PI * 2.0);
                 Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 Vector3 pos = center + dir * (shockRadius * (0.92f + 0.08f * (float)_rng.NextDouble())) + Vector3.up * 0.3f;
-                Vector3 vel = dir * (_shockSpeed * 0.04f) + Vector3.up * (M * (0.08f + 0.18f * (float)_rng.NextDouble()) * (0.4f + decel));
-                float size = M * (0.5f + 0.6f * (float)_rng.NextDouble()) * (0.7f + 0.7f * decel);
+                Vector3 vel = dir * (_shockSpeed * 0.04f) + Vector3.up * (_r * (0.08f + 0.18f * (float)_rng.NextDouble()) * (0.4f + decel));
+                float size = _r * (0.5f + 0.6f * (float)_rng.NextDouble()) * (0.7f + 0.7f * decel);
                 float life = 5f + 5f * (float)_rng.NextDouble();
                 byte g = (byte)(150 + _rng.Next(50));
                 Color32 col = new Color32((byte)(g + 15), g, (byte)(g - 20), 255);
@@ -231,7 +230,7 @@ namespace NukeStrike
                 // Apply flattens the transform instead.
                 Opt("local simulation space", () => { var sim = ps.main; sim.simulationSpace = ParticleSystemSimulationSpace.Local; });
                 Opt("hierarchy scaling", () => { var scaling = ps.main; scaling.scalingMode = ParticleSystemScalingMode.Hierarchy; });
-                shapeScaleOk = Opt("shape scale", () => { var scaled = ps.shape; scaled.scale = new Vector3(1f, 0.75f, 1f); });
+                shapeScaleOk = Opt("shape scale", () => { var scaled = ps.shape; scaled.scale = new Vector3(1f, FxSpec.CapFlatten, 1f); });
             }
 
             if (s.OverLife != null)
@@ -261,7 +260,7 @@ namespace NukeStrike
         {
             float capY = FxSpec.CapY(_r, t);
             float scale = FxSpec.CapScale(t);
-            Vector3 cloudScale = new Vector3(scale, _shapeFlattens ? scale : scale * 0.75f, scale);
+            Vector3 cloudScale = new Vector3(scale, _shapeFlattens ? scale : scale * FxSpec.CapFlatten, scale);
             foreach (Layer layer in _layers)
             {
                 FxLayer l = layer.Spec;

@@ -1,15 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using MelonLoader;
-using BoneLib;
-using BoneLib.Notifications;
-using Il2CppSLZ.Marrow.Combat;
-using Il2CppSLZ.Marrow.Data;
-using Il2CppSLZ.Marrow.Interaction;
-using Il2CppSLZ.Marrow.Pool;
-using UnityEngine;
-using Math = System.Math;
 
 namespace NukeStrike;
 
@@ -80,7 +70,7 @@ internal static class FxSpec
             SizeCurve = new[] { 0f, .5f, .3f, 1, 1, 1.35f },
             OverLife = new[] {  0f,1,1,.95f,1,.15f,
                                 1, .8f,.35f,1, .45f,1, .38f,.06f,.85f,
-                                CapFlatten, .55f,.1f,.02f,0.4f,
+                                .75f, .55f,.1f,.02f,0.4f,
                                 1, .2f,.03f,.01f, 0 },
             Noise = r * 0.25f, NoiseFreq = 0.4f,
             Shape = FxShape.Sphere, Radius = _ => r * 0.35f, Height = _ => r * 0.5f,
@@ -127,7 +117,7 @@ internal static class FxSpec
             Name = "cap", Mat = FxMat.Smoke, Systems = 4, MaxEach = 85, RidesCap = true,
             LifeMin = 26f, LifeMax = 36f, SizeMin = r * 0.9f, SizeMax = r * 1.45f,
             SpeedMin = r * 0.01f, SpeedMax = r * 0.03f, Spin = 0.05f,
-            SizeCurve = new[] { 0f, CapFlatten, .25f, 1f, 1f, 1.15f },
+            SizeCurve = new[] { 0f, .75f, .25f, 1f, 1f, 1.15f },
             OverLife = new[] {  0f, 1,  1,   1,  0f, .03f,
                                 1, 1,  1,   1,  .85f, .92f,.92f,.92f, 1,  1f, .9f,.9f,.9f, 0f },
             StartColors = _ => new[] { 0, .25f, .21f, .18f, 1, .6f,.35f,.29f,.24f, 1, 1,.46f,.38f,.30f, 1 },

@@ -37,7 +37,7 @@ namespace NukeStrike
             _radius = info.Radius;
 
             float fallDist = Speed * FallTime;
-            _start = _target - _dir * (fallDist + Speed * 4.5f) + Vector3.up * Altitude;
+            _start = _target - _dir * (fallDist + Speed * LeadIn) + Vector3.up * Altitude;
             _releasePos = _target - _dir * fallDist + Vector3.up * Altitude;
 
             if (info.Instant)

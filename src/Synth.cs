@@ -32,7 +32,7 @@ namespace NukeStrike
 
         static AudioClip Make(string name, float[] data)
         {
-            var clip = AudioClip.Create(name, data.Length, 1, 44100, false);
+            var clip = AudioClip.Create(name, data.Length, 1, SynthCore.Rate, false);
             clip.SetData(new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float>(data), 0);
             clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return clip;

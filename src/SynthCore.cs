@@ -63,7 +63,7 @@ namespace NukeStrike
             var hpT = default(Hp); var hpW = default(Hp); var hpN = default(Hp);
             var hpOut = default(Hp); var hpOut2 = default(Hp); var hpS = default(Hp); var dcS = default(Hp);
             float winds = 0f;
-            float gustB = 0f, crune = 0f;
+            float gustB = 0f, crackleEnv = 0f;
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)Rate;
@@ -93,17 +93,17 @@ namespace NukeStrike
 
                 // cracks / bumps layered on top
                 if (rng.U() < 0.0008f * Exp(-t / 3.5f))
-                    crune = 0.5f + rng.U();
-                crune *= 0.9965f;
-                float crun = hpW.Run(lpW.Run(w, 1600f), 250f) * crune;
+                    crackleEnv = 0.5f + rng.U();
+                crackleEnv *= 0.9965f;
+                float crackle = hpW.Run(lpW.Run(w, 1600f), 250f) * crackleEnv;
 
                 // sub-pulse thunder — the heavy bass boom
-                float subbb = subLp2.Run(subLp.Run(near, 90f), 90f) * 1.8f * agc
+                float sub = subLp2.Run(subLp.Run(near, 90f), 90f) * 1.8f * agc
                                        * (0.7f * Exp(-t / 3.5f) + 0.3f * Exp(-t / 8f));
-                float thng = thLp.Run(near + w * 0.08f, 320f) * 1.6f * agc
+                float thunder = thLp.Run(near + w * 0.08f, 320f) * 1.6f * agc
                                       * Exp(-t / 5.5f) * (0.6f + 0.8f * Math.Abs(gustB) * 3f);
 
-                d[i] = lpOut.Run(hpOut2.Run(hpOut.Run(rb + crun * 0.35f + subbb + thng, 32f), 32f), 4000f);
+                d[i] = lpOut.Run(hpOut2.Run(hpOut.Run(rb + crackle * 0.35f + sub + thunder, 32f), 32f), 4000f);
             }
             float[] ev = Saturate(Echoes(d), 1.4f);   // earth/ground echoes on the ground boom
             float[] fx = Normalize(Echoes(waves));    // shock wave gets its own echo bed
@@ -187,14 +187,14 @@ namespace NukeStrike
         // ---------------------------------------------------------------
         public static float[] Engine()
         {
-            int sr = 44100, n = sr * 2;
+            int n = Rate * 2;
             var d = new float[n];
             var rng = new Rng(5);
             var hiss = default(Lp);
             double baseW = 2.0 * Math.PI * 62.0; // whole cycles over the loop
             for (int i = 0; i < n; i++)
             {
-                double t = i / (double)sr;
+                double t = i / (double)Rate;
                 float tone = 0f;
                 for (int k = 1; k <= 8; k++)   // harmonics, decaying
                     tone += (float)(Math.Sin(baseW * k * t) / k);
@@ -233,11 +233,11 @@ namespace NukeStrike
         // ---------------------------------------------------------------
         public static float[] Beep()
         {
-            int sr = 44100, n = (int)(0.5f * sr);
+            int n = (int)(0.5f * Rate);
             var buf = new float[n];
             for (int i = 0; i < n; i++)
             {
-                float t = i / (float)sr;
+                float t = i / (float)Rate;
                 bool on = t < 0.2f || (t > 0.25f && t < 0.45f);
                 double f = t < 0.2f ? 1200.0 : 1600.0;
                 buf[i] = on ? (float)Math.Sin(2 * Math.PI * f * t) * 0.6f : 0f;
@@ -306,7 +306,7 @@ namespace NukeStrike
             var thLp = default(Lp); var rg = default(Lp); var lpW = default(Lp); var lpT = default(Lp);
             var hpT = default(Hp); var hpE = default(Hp); var hpW = default(Hp); var hpN = default(Hp);
             var dcS = default(Hp); var dcS2 = default(Hp);
-            float winds = 0f, gustB = 0f, crune = 0f;
+            float winds = 0f, gustB = 0f, crackleEnv = 0f;
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)Rate;
@@ -331,31 +331,31 @@ namespace NukeStrike
                 rb *= agc * (1f + 2.5f * gustB) * st.Roar;
 
                 // cracks
-                if (rng.U() < 0.0016f * Exp(-t / 3.5f)) crune = 0.5f + rng.U();
-                crune *= 0.9965f;
-                float crun = hpW.Run(lpW.Run(w, 3500f), 400f) * crune * st.Crackle;
+                if (rng.U() < 0.0016f * Exp(-t / 3.5f)) crackleEnv = 0.5f + rng.U();
+                crackleEnv *= 0.9965f;
+                float crackle = hpW.Run(lpW.Run(w, 3500f), 400f) * crackleEnv * st.Crackle;
 
                 // sub pulse
-                float subbb = subLp2.Run(subLp.Run(near, st.SubHz), st.SubHz) * st.Sub
+                float sub = subLp2.Run(subLp.Run(near, st.SubHz), st.SubHz) * st.Sub
                               * (t < 0.05f ? t / 0.05f : 1f) * (0.7f * Exp(-t / 3.5f) + 0.3f * Exp(-t / 8f));
 
                 // mid thunder rumble
-                float thng = thLp.Run(near + w * 0.08f, 320f) * st.Thunder
+                float thunder = thLp.Run(near + w * 0.08f, 320f) * st.Thunder
                              * (1f - Exp(-t / 0.6f)) * Exp(-t / st.ThunderDecay) * (0.6f + 0.8f * Math.Abs(gustB) * 3f);
 
-                d[i] = dcS2.Run(dcS.Run(sharp + thump + rb + crun + subbb + thng, 32f), 32f);
+                d[i] = dcS2.Run(dcS.Run(sharp + thump + rb + crackle + sub + thunder, 32f), 32f);
             }
             float[] ev = (float[])d.Clone();
             // multi-tap earth/ground echo scaled by style
-            float[] dDT = { 0.31f, 0.74f, 1.35f, 2.2f, 3.4f };
-            float[] gEC = { 0.45f, 0.35f, 0.28f, 0.20f, 0.14f };
-            for (int k = 0; k < dDT.Length; k++)
+            float[] delays = { 0.31f, 0.74f, 1.35f, 2.2f, 3.4f };
+            float[] gains = { 0.45f, 0.35f, 0.28f, 0.20f, 0.14f };
+            for (int k = 0; k < delays.Length; k++)
             {
-                int s = (int)(dDT[k] * st.EchoSpread * Rate);
+                int s = (int)(delays[k] * st.EchoSpread * Rate);
                 if (s >= n) continue;
                 var l = default(Lp);
                 for (int j = s; j < n; j++)
-                    ev[j] += l.Run(d[j - s], 900f - k * 120f) * gEC[k] * st.Echo;
+                    ev[j] += l.Run(d[j - s], 900f - k * 120f) * gains[k] * st.Echo;
             }
             return Finish(ev, st.Drive);
         }

@@ -223,7 +223,7 @@ namespace NukeStrike
                 float il = (float)Math.Sqrt(gx * gx + gy * gy + 1f);
                 return Math.Max(0f, (-gx * lx - gy * ly + lz) / il);
             };
-            var out_ = new float[sz * sz * 4];
+            var tex = new float[sz * sz * 4];
             for (int py = 0; py < sz; py++)
                 for (int px = 0; px < sz; px++)
                 {
@@ -237,9 +237,9 @@ namespace NukeStrike
                     float e = Clamp01((0.08f + 0.9f * lit * (0.3f + 0.7f * crest)) * (1f - 0.8f * rim) * den);
                     float a = SmoothStep(0f, 0.03f, edge[i] + (tnoise[i] - 0.5f) * 0.09f)
                               * (0.82f + 0.18f * SmoothStep(0.3f, 0.6f, tnoise[i]));  // near-uniform density across the whole dome
-                    out_[i * 4] = e; out_[i * 4 + 1] = e; out_[i * 4 + 2] = e; out_[i * 4 + 3] = a;
+                    tex[i * 4] = e; tex[i * 4 + 1] = e; tex[i * 4 + 2] = e; tex[i * 4 + 3] = a;
                 }
-            return out_;
+            return tex;
         }
 
         // ---------------------------------------------------------------
@@ -254,7 +254,7 @@ namespace NukeStrike
             var edge = new float[sz * sz];
             Billows(seed, h, edge);
             float[] g = BoxBlur(BoxBlur(h, 5), 5);
-            var out_ = new float[sz * sz * 4];
+            var tex = new float[sz * sz * 4];
             for (int py = 0; py < sz; py++)
                 for (int px = 0; px < sz; px++)
                 {
@@ -267,9 +267,9 @@ namespace NukeStrike
                     var heat = SmoothStep(0.3f, 0.75f, n);
                     var val = Clamp01((0.12f + 0.95f * heat) * (0.45f + 0.55f * hot) * (1f - 0.6f * rim));
                     var a = SmoothStep(0f, 0.06f, edge[i]) * Clamp01(val * 1.3f);
-                    out_[i * 4] = val; out_[i * 4 + 1] = val * 0.92f; out_[i * 4 + 2] = val * 0.80f; out_[i * 4 + 3] = a;
+                    tex[i * 4] = val; tex[i * 4 + 1] = val * 0.92f; tex[i * 4 + 2] = val * 0.80f; tex[i * 4 + 3] = a;
                 }
-            return out_;
+            return tex;
         }
 
         // Soft additive glow texture

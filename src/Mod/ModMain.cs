@@ -107,9 +107,9 @@ namespace NukeStrike
             Page root = Page.Root.CreatePage("Nuke Strike", new Color(1f, 0.35f, 0.1f), 0, true);
             root.CreateFunction("Call nuke (where you look)", Color.red, () => CallStrike(true));
             root.CreateBool("Controller button on", Color.white, PrefEnabled.Value, v => { PrefEnabled.Value = v; Save(); });
-            root.CreateEnum("Button", Color.yellow, (Enum)(TriggerButton)PrefButton.Value,
+            root.CreateEnum("Button", Color.yellow, (TriggerButton)PrefButton.Value,
                 v => { PrefButton.Value = Convert.ToInt32(v); Save(); });
-            root.CreateEnum("Yield", new Color(1f, 0.6f, 0.2f), (Enum)(Yield)PrefYield.Value,
+            root.CreateEnum("Yield", new Color(1f, 0.6f, 0.2f), (Yield)PrefYield.Value,
                 v => { PrefYield.Value = Convert.ToInt32(v); Save(); });
             root.CreateBool("Can hurt you", Color.white, PrefHurtPlayer.Value, v => { PrefHurtPlayer.Value = v; Save(); });
             root.CreateBool("Hurt other players", new Color(1f, 0.4f, 0.4f), PrefHurtOthers.Value, v => { PrefHurtOthers.Value = v; Save(); });
@@ -117,7 +117,7 @@ namespace NukeStrike
             root.CreateBool("Shockwave pushes ME", Color.white, PrefPushMe.Value, v => { PrefPushMe.Value = v; Save(); });
             root.CreateBool("Shockwave pushes OTHER players", new Color(1f, 0.4f, 0.4f), PrefPushOthers.Value, v => { PrefPushOthers.Value = v; Save(); });
             root.CreateBool("Shockwave pushes objects/NPCs", Color.white, PrefPushObjects.Value, v => { PrefPushObjects.Value = v; Save(); });
-            root.CreateEnum("Explosion sound", new Color(0.6f, 0.8f, 1f), (Enum)(SoundStyle)PrefSound.Value, v =>
+            root.CreateEnum("Explosion sound", new Color(0.6f, 0.8f, 1f), (SoundStyle)PrefSound.Value, v =>
             {
                 PrefSound.Value = Convert.ToInt32(v); Save();
                 try { _ = Synth.Boom; } catch { }     // switching styles doesn't need the level restarted
@@ -128,7 +128,7 @@ namespace NukeStrike
             root.CreateFunction("Spawn Bomber", new Color(1f, 0.8f, 0.2f), SpawnBomber);
             root.CreateFunction("Spawn Spirit Bomber", new Color(0.7f, 0.75f, 0.8f), SpawnSpirit);
             root.CreateFunction("Get out of bomber", Color.gray, () => Bomber.ForceExit());
-            root.CreateEnum("Flight smoothing", Color.cyan, (Enum)Smoothing,
+            root.CreateEnum("Flight smoothing", Color.cyan, Smoothing,
                 v => { PrefSmoothing.Value = Convert.ToInt32(v); Save(); });
             root.CreateFloat("Airburst height (m)", new Color(1f, 0.8f, 0.2f), AirburstHeight,
                 50f, 0f, 500f, v => { PrefAirburst.Value = v; Save(); });
@@ -242,15 +242,15 @@ namespace NukeStrike
                     Vector3 horiz = Vector3.ProjectOnPlane(src.forward, Vector3.up);
                     if (horiz.sqrMagnitude < 0.01f) horiz = Vector3.ProjectOnPlane(Player.Head.forward, Vector3.up);
                     horiz.Normalize();
-                    Vector3 dist = Player.Head.position + horiz * 80f;
-                    if (Physics.Raycast(dist + Vector3.up * 300f, Vector3.down, out RaycastHit hit2, 1000f,
+                    Vector3 ahead = Player.Head.position + horiz * 80f;
+                    if (Physics.Raycast(ahead + Vector3.up * 300f, Vector3.down, out RaycastHit hit2, 1000f,
                                         AimMask(), QueryTriggerInteraction.Ignore))
                     {
                         target = hit2.point;
                     }
                     else
                     {
-                        target = new Vector3(dist.x, Player.Head.position.y - 1.6f, dist.z);
+                        target = new Vector3(ahead.x, Player.Head.position.y - 1.6f, ahead.z);
                     }
                 }
 
@@ -509,7 +509,7 @@ namespace NukeStrike
             string name = go.name ?? "";
             if (!(name.StartsWith("SkyGuard_Nuke") || (barcode != null && barcode.Contains("SkyGuard") && barcode.Contains("Nuke")))) return;
             string kind = name + " " + barcode;
-            float r = kind.Contains("Huge") ? 70f : kind.Contains("Large") ? 35f : kind.Contains("Small") ? 8f : 18f;
+            float r = MapNukes.RadiusFor(kind);
             Waves.Add(new Wave { W = new PlayerWave(go.transform.position, r, "SkyGuard nuke"), Speed = PlayerWave.SpeedFor(r) });
             MelonLoader.MelonLogger.Msg($"[NukeStrike] [pvp] SkyGuard nuke at {go.transform.position} (R {r} m): damaging other players in the lobby");
         }

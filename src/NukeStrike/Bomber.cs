@@ -724,7 +724,7 @@ namespace NukeStrike
                 p.Roll = Mathf.Clamp(p.Roll, -t.MaxRoll, t.MaxRoll);
 
                 // Banked turn: g·tan(bank) / speed in degrees per second, plus the rudder; climbing costs speed.
-                p.Yaw += (9.81f * Mathf.Tan(p.Roll * Mathf.Deg2Rad) / Mathf.Max(p.Speed, 15f) * 57.29578f + rudder * 8f) * dt;
+                p.Yaw += (9.81f * Mathf.Tan(p.Roll * Mathf.Deg2Rad) / Mathf.Max(p.Speed, 15f) * Mathf.Rad2Deg + rudder * 8f) * dt;
                 p.Speed = Mathf.Clamp(p.Speed - Mathf.Sin(p.Pitch * Mathf.Deg2Rad) * 4f * dt, 0f, t.MaxSpeed * 1.2f);
                 // Below the takeoff speed the plane also sinks.
                 Vector3 fwdF = Quaternion.Euler(-p.Pitch, p.Yaw, 0f) * Vector3.forward;
@@ -764,7 +764,7 @@ namespace NukeStrike
                 if (_bumpCooldown <= 0f)
                 {
                     _bumpCooldown = 2f;
-                    Log($"blocked: hit something");
+                    Log("blocked: hit something");
                     NukeStrikeMod.Notify("Bump!", BoneLib.Notifications.NotificationType.Warning);
                 }
             }
@@ -810,7 +810,7 @@ namespace NukeStrike
             if (best == null) return;
             if (best.NetAge >= 2f)
             {
-                Log($"following another player's bomber");
+                Log("following another player's bomber");
                 best.Rb.isKinematic = true;
             }
             best.NetPos = pos;
@@ -994,7 +994,7 @@ namespace NukeStrike
             {
                 p.ButtonHeld = true;
                 p.ButtonCap.localPosition = new Vector3(0f, -0.018f, 0f);         // pressed down
-                Haptics.Pulse(Player.RightController, ButtonReach, 0.9f);
+                Haptics.Pulse(Player.RightController, 0.08f, 0.9f);
                 Drop(p, "NUKE button");
             }
             else if (p.ButtonHeld && d > 0.14f)

@@ -101,8 +101,8 @@ namespace NukeStrike
                 {
                     for (int v = 0; v < 4; v++)
                     {
-                        _smokeTex[v] = MakeTex(TextureGen.SmokeTex(v), 256, "nuke_smoke" + v);
-                        _flameTex[v] = MakeTex(TextureGen.FlameTex(v), 256, "nuke_flame" + v);
+                        _smokeTex[v] = MakeTex(TextureGen.SmokeTex(v), TextureGen.Size, "nuke_smoke" + v);
+                        _flameTex[v] = MakeTex(TextureGen.FlameTex(v), TextureGen.Size, "nuke_flame" + v);
                     }
                     _glowTex = MakeTex(TextureGen.Glow(64), 64, "nuke_glow");
                 }
@@ -260,8 +260,7 @@ namespace NukeStrike
             var ac = new AnimationCurve();
             for (int i = 0; i + 1 < timeValuePairs.Length; i += 2)
                 ac.AddKey(timeValuePairs[i], timeValuePairs[i + 1]);
-            var mc = new ParticleSystem.MinMaxCurve(mult, ac);
-            return mc;
+            return new ParticleSystem.MinMaxCurve(mult, ac);
         }
 
         // Gradient from {t, r, g, b, a} quintuples (0..1)
