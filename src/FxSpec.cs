@@ -50,7 +50,7 @@ internal static class FxSpec
             return Lerp(cool, hot, Heat(t, 2.5f));
         }
 
-        // 1. Flash: brilliant white billboard, large around the developing mushroom and short-lived.
+        // Flash: brilliant white billboard, large around the developing mushroom and short-lived.
         layers.Add(new FxLayer
         {
             Name = "flash", Mat = FxMat.Glow, Queue = 3010, MaxEach = 8,
@@ -59,7 +59,7 @@ internal static class FxSpec
             Shape = FxShape.Sphere, Radius = _ => 0.01f, Height = _ => r * 0.5f,
             BurstAt = 0f, Burst = 4});
 
-        // 2. Fireball: noisy, spinning flame puffs so it creases and never reads as one object.
+        // Fireball: noisy, spinning flame puffs so it creases and never reads as one object.
         layers.Add(new FxLayer
         {
             Name = "fireball", Mat = FxMat.Flame, Queue = 3010, Systems = 2,
@@ -111,7 +111,7 @@ internal static class FxSpec
             Radius = _ => r * 1.5f, BurstAt = 0.3f, Burst = 80,
             Rate = t => t < 30f ? 24f * Heat(t, 12f) : 0f });
 
-        // 3. Cap: long-lived smoke body riding the head, its tint cooling from hot to near-white.
+        // Cap: long-lived smoke body riding the head, its tint cooling from hot to near-white.
         layers.Add(new FxLayer
         {
             Name = "cap", Mat = FxMat.Smoke, Systems = 4, MaxEach = 85, RidesCap = true,
@@ -126,7 +126,7 @@ internal static class FxSpec
             Radius = _ => r * 1.5f, BurstAt = 0.35f, Burst = 210,
             Rate = t => t < 30 ? 18f * Heat(t, 10f) : 0f });
 
-        // 4. Stem: a narrow upward cone whose particles die with the column below the cap.
+        // Stem: a narrow upward cone whose particles die with the column below the cap.
         layers.Add(new FxLayer
         {
             Name = "stem", Mat = FxMat.Smoke, Systems = 2, VariantOffset = 1, MaxEach = 70,
@@ -147,7 +147,7 @@ internal static class FxSpec
 
         var colFull = new[]{0,1,1,1,0f,.04f,1,1,1,1,.85f,1,1,1,1,1,1,1,1,0f};
 
-        // 5. Surge: a wide, long-lived dust tower whose radius eases out with time.
+        // Surge: a wide, long-lived dust tower whose radius eases out with time.
         layers.Add(new FxLayer
         {
             Name="surge", Mat=FxMat.Smoke, Systems=2, MaxEach=230,
@@ -162,8 +162,8 @@ internal static class FxSpec
             // Steady for 6 s, then decays until 25 s.
             Rate = t => t < 6f ? 60f : t < 25f ? 50f * (float)Math.Exp(-(t - 6f)/ 4f) : 0f });
 
-        // 6. Embers: small glowing sparks thrown out of a hemisphere, stretched along their
-        //    velocity, with no rotation.
+        // Embers: small glowing sparks thrown out of a hemisphere, stretched along their
+        // velocity, with no rotation.
         layers.Add(new FxLayer
         {
             Name = "embers", Mat = FxMat.Glow, Queue = 3010, MaxEach = 300,
