@@ -175,8 +175,8 @@ namespace NukeStrike
             {
                 Ignored.Clear();
                 _flying = null;
+                _applied = (FlightSmoothing)(-1);
             }
-            _applied = (FlightSmoothing)(-1);
             _holdB = 0f;
         }
 
@@ -599,6 +599,7 @@ namespace NukeStrike
         {
             var p = _flying;
             _flying = null;
+            _applied = (FlightSmoothing)(-1);        // ApplySmoothing will run again for the next plane you sit in, even when this one is gone
             if (p == null) return;
             p.DropQueued = false;
             SetDoors(p, 0f, true);            // the bays close when the plane is left
@@ -608,7 +609,6 @@ namespace NukeStrike
 
             p.Rb.isKinematic = false;
             p.Rb.interpolation = RigidbodyInterpolation.Interpolate;     // as set up in Register
-            _applied = (FlightSmoothing)(-1);                            // ApplySmoothing will run again if you sit in it again
             p.Rb.useGravity = true;
             if (!p.Airborne)
             {
