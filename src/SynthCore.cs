@@ -30,7 +30,7 @@ namespace NukeStrike
             public float Run(float x, float hz) { return x - _lp.Run(x, hz); }
         }
         private static float Exp(float x) { return (float)Math.Exp(x); }
-        private static float[] Finish(float[] d, float drive)
+        private static float[] Finish(float[] d, float drive, bool loop = false)
         {
             float den = (float)Math.Tanh(drive);
             for (int i = 0; i < d.Length; i++)
@@ -39,7 +39,7 @@ namespace NukeStrike
             foreach (float s in d) peak = Math.Max(peak, Math.Abs(s));
             float g = 0.95f / peak;
             for (int i = 0; i < d.Length; i++) d[i] *= g;
-            int fade = Math.Min(d.Length, (int)(0.05f * Rate));
+            int fade = loop ? 0 : Math.Min(d.Length, (int)(0.05f * Rate));   // a loop's end runs into its start
             for (int i = 0; i < fade; i++)
                 d[d.Length - 1 - i] *= (float)i / fade;
             return d;
@@ -201,7 +201,7 @@ namespace NukeStrike
                 float gate = (float)(0.75 + 0.25 * Math.Sin(2 * Math.PI * 9 * t));
                 d[i] = (tone * 0.5f + hiss.Run(rng.N(), 900f) * 0.6f) * gate;
             }
-            return Finish(d, 1.0f);
+            return Finish(d, 1.0f, loop: true);
         }
 
         // ---------------------------------------------------------------

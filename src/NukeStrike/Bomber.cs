@@ -924,7 +924,7 @@ namespace NukeStrike
             var rot = DropHeading(p);
             var barcode = DropBarcode(p.Speed);
 
-            var d = new PendingDrop { N = n, At = Time.time };
+            var d = new PendingDrop { N = n, Barcode = barcode, At = Time.time };
             PendingDrops.Add(d);
             d.ViaFusion = Net.SpawnCrate(barcode, at, rot, false);
             if (!d.ViaFusion)
@@ -1150,6 +1150,7 @@ namespace NukeStrike
         private class PendingDrop
         {
             public int N;
+            public string Barcode;
             public float At;
             public bool ViaFusion, LocalRetry;
         }
@@ -1358,7 +1359,7 @@ namespace NukeStrike
                     pd.LocalRetry = true;
                     pd.At = Time.time;
                     Log($"drop #{pd.N}: bomb crate didn't arrive through Fusion in {SpawnWait} s: spawning it locally");
-                    SpawnLocal(BombBarcode, BayPoint(_flying), Quaternion.LookRotation(_flying.Go.transform.forward, Vector3.up),
+                    SpawnLocal(pd.Barcode, BayPoint(_flying), Quaternion.LookRotation(_flying.Go.transform.forward, Vector3.up),
                                $"drop #{pd.N} bomb");
                 }
                 else

@@ -30,7 +30,7 @@ namespace NukeStrike.Tests
             Game.Controller(left).SetThumbStickAxis(Vector2.zero);
         }
 
-        static void TakeOff()
+        internal static void TakeOff()
         {
             Stick(true, 0f, 1f, 3f);                                      // full throttle
             Game.Wait(4f);
@@ -38,14 +38,14 @@ namespace NukeStrike.Tests
             Game.Wait(2f);
         }
 
-        static void Trigger()
+        internal static void Trigger()
         {
             Game.Controller(false).SetTrigger(1f);
             Game.Frame();
             Game.Controller(false).SetTrigger(0f);
         }
 
-        static GameObject Bomb => Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name.StartsWith("NukeStrikeBomb"));
+        internal static GameObject Bomb => Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name.StartsWith("NukeStrikeBomb"));
 
         [Fact]
         public void SpawnBoardTakeOffDropAndTheBombGoesOffOnTheGround()

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Bonelab;
 using BoneLib;
+using HarmonyLib;
 using LabFusion;
 using LabFusion.Network;
 using UnityEngine;
@@ -134,6 +135,27 @@ namespace NukeStrike.Tests
             Game.Wait(2f);
             Assert.False(other.isKinematic);                              // no poses for 2 s: back to physics
         }
+
+        [Fact]
+        public void ABombTheLobbyDoesNotSpawnInTimeIsRetriedLocallyAsTheSameCrate()
+        {
+            NukeStrikePallet.Install();
+            BomberTests.Board("Spawn Bomber", "NukeBomber");
+            BomberTests.TakeOff();
+            var harmony = new Harmony("NukeStrike.Tests.LostSpawn");
+            harmony.Patch(AccessTools.Method(typeof(Net), "FusionSpawnOne"), new HarmonyMethod(typeof(FusionTests), nameof(Lost)));
+            try
+            {
+                BomberTests.Trigger();
+                Assert.Null(BomberTests.Bomb);
+                Game.Wait(2.6f);
+                Assert.True(Logged("bomb crate didn't arrive through Fusion in 2.5 s: spawning it locally"));
+                Assert.Equal("NukeStrikeBomb45", BomberTests.Bomb?.name);     // the speed crate chosen at the release
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
+        }
+
+        static bool Lost() => false;                                     // the lobby takes the request, the crate never comes
 
         [Fact]
         public void ReceivedClearClearsQuietly()

@@ -80,5 +80,14 @@ namespace NukeStrike.Tests
             }
             Assert.NotEqual(SynthCore.Boom(0).Take(5000), SynthCore.Boom(1).Take(5000));
         }
+
+        [Fact]
+        public void EngineHumKeepsItsLevelUpToTheLoopSeam()
+        {
+            float[] d = SynthCore.Engine();                               // looped under the strike's bomber
+            int seam = SynthCore.Rate / 20;                               // its hum repeats every second: the end is as loud as a second before
+            double before = d.Skip(d.Length - SynthCore.Rate - seam).Take(seam).Average(x => x * x), end = d.Skip(d.Length - seam).Average(x => x * x);
+            Assert.InRange(end / before, 0.8, 1.25);
+        }
     }
 }
